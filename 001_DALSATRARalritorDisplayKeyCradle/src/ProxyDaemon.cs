@@ -161,9 +161,9 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
 
             Console.WriteLine("Waiting for response...");
             // get response
-            byte[] serverResponse = new byte[64];
-            // A single Receive of at most 64 bytes; a longer reply from the proxy is left unread
-            // on the socket, and any leftover bytes are later relayed to the client.
+            byte[] serverResponse = new byte[1024];
+            // A single Receive of at most 1024 bytes, large enough for the whole reply (tinyproxy's
+            // is 70 bytes), so none of it is later relayed to the client.
             dataSize = proxySocket.Receive(serverResponse);
 
             String response = System.Text.Encoding.UTF8.GetString(serverResponse);
