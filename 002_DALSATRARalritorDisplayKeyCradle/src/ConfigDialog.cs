@@ -397,4 +397,9 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
             return this.authPassword.Text;
         }
     }
+
+    public class ProxyAddressException: System.Exception {}
+    public class ServerAddressException: System.Exception {}
+    public class AuthUsernameException: System.Exception {}
+    public class AuthPasswordException: System.Exception {}
 }
