@@ -29,7 +29,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
 
                 new ConnectionEditor(configFile).set(
                     dialog.useIESettings() ? "yes" : "no",
-                    dialog.useIESettings() || dialog.useProxy() ? "no" : "yes",
+                    dialog.radio2.Checked ? "yes" : "no",
                     proxy, "",
                     dialog.useAuthorization() ? "yes" : "no",
                     username, password);

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Resources;
 
 namespace DALSATRA.Ralritor.DisplayKey.Cradle
@@ -14,7 +13,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
 
         public static string GetLocalizedText(string key)
         {
-            return texts.GetString(key, CultureInfo.CurrentUICulture);
+            return texts.GetString(key);
         }
     }
 }
