@@ -39,6 +39,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
             daemon.Kill();
             tinyproxy.Kill();
             destination.Stop();
+            Directory.Delete(dir, true);
         }
 
         Process Start(string program, string arguments)
