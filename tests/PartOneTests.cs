@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -66,6 +65,11 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
             catch (SocketException) { }
         }
 
+        string EchoAddress
+        {
+            get { return "127.0.0.1:" + ((IPEndPoint)destination.LocalEndpoint).Port; }
+        }
+
         void Configure(string final, string password)
         {
             WaitFor(() => File.Exists(Path.Combine(dir, "connect.conf")));
@@ -113,7 +117,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
         [Fact]
         public void TunnelsClientBytesThroughTheProxyWithBasicAuth()
         {
-            Configure("127.0.0.1:" + ((IPEndPoint)destination.LocalEndpoint).Port, "pass");
+            Configure(EchoAddress, "pass");
 
             // tinyproxy refuses a CONNECT without the stored credentials, so the echo proves they were sent.
             Assert.Equal("echo:hello", Exchange("hello"));
@@ -130,11 +134,11 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
             using (Connect())
                 WaitFor(() => Log().Contains("*ERR,  DALSATRA.Ralritor.DisplayKey.Cradle.DestinationFormatException"));
 
-            Configure("127.0.0.1:" + ((IPEndPoint)destination.LocalEndpoint).Port, "wrong");
+            Configure(EchoAddress, "wrong");
             using (Connect())
                 WaitFor(() => Log().Contains("*ERR,  DALSATRA.Ralritor.DisplayKey.Cradle.FinalConnectionFailedException"));
 
-            Configure("127.0.0.1:" + ((IPEndPoint)destination.LocalEndpoint).Port, "pass");
+            Configure(EchoAddress, "pass");
             Assert.Equal("echo:again", Exchange("again"));
         }
     }
