@@ -135,8 +135,13 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
                 WaitFor(() => Log().Contains("*ERR,  DALSATRA.Ralritor.DisplayKey.Cradle.DestinationFormatException"));
 
             Configure(EchoAddress, "wrong");
-            using (Connect())
+            using (TcpClient client = Connect())
+            {
                 WaitFor(() => Log().Contains("*ERR,  DALSATRA.Ralritor.DisplayKey.Cradle.FinalConnectionFailedException"));
+                // The failed session's client is closed, not left waiting.
+                client.GetStream().ReadTimeout = 5000;
+                Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+            }
 
             Configure(EchoAddress, "pass");
             Assert.Equal("echo:again", Exchange("again"));

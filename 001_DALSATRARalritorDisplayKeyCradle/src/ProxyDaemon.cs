@@ -71,11 +71,6 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
                     proxy.requestDestination(destination, port);
 
                     proxy.transferData();
-
-                    // Sockets are closed only on success; after an exception they stay open until
-                    // the next session overwrites the static fields.
-                    proxySocket.Close();
-                    localSocket.Close();
                 }
                 catch (Exception e)
                 {
@@ -83,6 +78,12 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
                     Console.WriteLine("Caught exception: " + e.ToString());
                     Console.WriteLine();
                     daemonLog.addBasicEntry(Logger.Severity.Error, e.ToString());
+                }
+                finally
+                {
+                    // Sockets are closed after every session, failed or not.
+                    if (proxySocket != null) proxySocket.Close();
+                    if (localSocket != null) localSocket.Close();
                 }
 			}
 
@@ -167,8 +168,8 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
             dataSize = proxySocket.Receive(serverResponse);
 
             String response = System.Text.Encoding.UTF8.GetString(serverResponse);
-            // Matches "200" anywhere in the first bytes, not only in the status code.
-            if (response.IndexOf("200") == -1)
+            // Only the status code, after the first space of the status line, must be "200".
+            if (!response.Substring(response.IndexOf(' ') + 1).StartsWith("200"))
             {
                 throw new FinalConnectionFailedException();
             }
