@@ -4,7 +4,6 @@ using System.IO;
 using System;
 using System.Resources;
 
-using DALSATRA.Ralritor.DisplayKey.Cradle;
 using DALSATRA.Ralritor.DisplayKey.Cradle.Properties;
 
 namespace DALSATRA.Ralritor.DisplayKey.Cradle

@@ -98,7 +98,6 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
             // Empty or "???" means unset and comes back as "???" without any decryption attempt.
             if (encryptedText == string.Empty || encryptedText == EMPTY) return EMPTY;
 
-            string decryptedText = "";
             try
             {
                 //Decrypting using DPAPI
@@ -106,9 +105,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
                 // LocalMachine scope with the machine name as entropy means any account on this
                 // machine can decrypt, but a copy of the file on another machine cannot.
                 byte[] plainTextBytes = ProtectedData.Unprotect(intermediateBytes, AdditionalEntropy, DPScope);
-                decryptedText = CodePage.GetString(plainTextBytes);
-
-                return decryptedText;
+                return CodePage.GetString(plainTextBytes);
             }
             catch
             {
@@ -133,8 +130,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
                     decryptionMemoryStream.Close();
                     cs.Close();
 
-                    decryptedText = CodePage.GetString(clearTextBytes, 0, decryptedByteCount);
-                    return decryptedText.TrimEnd('\0');
+                    return CodePage.GetString(clearTextBytes, 0, decryptedByteCount).TrimEnd('\0');
                 }
                 catch
                 {
@@ -153,19 +149,15 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
             byte[] originalTextBytes = CodePage.GetBytes(clearText);
             byte[] encryptedTextBytes = ProtectedData.Protect(originalTextBytes, AdditionalEntropy, DPScope);
 
-            string encryptedText = ConvertByteArrayToHexString(encryptedTextBytes, encryptedTextBytes.Length);
-
-            return encryptedText;
+            return ConvertByteArrayToHexString(encryptedTextBytes, encryptedTextBytes.Length);
         }
 
         // Some data structure helper methods
         public static string ConvertByteArrayToHexString(byte[] data, int numberOfBytes)
         {
-            string hexString = "";
             // Two uppercase hex digits per byte with the dashes removed, e.g. {0x0A, 0xFF} becomes
             // "0AFF".
-            hexString = BitConverter.ToString(data, 0, numberOfBytes).Replace("-", "").ToUpper();
-            return hexString;
+            return BitConverter.ToString(data, 0, numberOfBytes).Replace("-", "").ToUpper();
         }
 
         public static byte[] ConvertHexStringToByteArray(string hexString)

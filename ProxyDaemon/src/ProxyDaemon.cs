@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using DALSATRA.Ralritor.DisplayKey.Cradle;
 
 namespace DALSATRA.Ralritor.DisplayKey.Cradle
 {
