@@ -187,7 +187,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
             {
                 string username = configEditor.getUsername();
                 string password = configEditor.getPassword();
-                encodedAuth = encryptAuthInfo(username, password);
+                encodedAuth = encodeAuthInfo(username, password);
             }
 
             // form CONNECT command to HTTP Proxy
@@ -211,7 +211,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
         }
 
         // Prepare the Basic authentication value from username and password
-        public string encryptAuthInfo(string userName, string password)
+        public string encodeAuthInfo(string userName, string password)
         {
             string authentication = userName + ":" + password;
 
